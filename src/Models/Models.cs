@@ -47,3 +47,12 @@ public sealed record EngineResult(bool Ok, object? Data = null, string? Error = 
     /// </summary>
     public static EngineResult Fail(string error, string? detail = null) => new(false, Error: error, Detail: detail);
 }
+
+/// <summary>How the mastering chain levels the clip.</summary>
+public enum NormalizeMode { None, Peak, Rms }
+
+/// <summary>The game sound slots a clip can be assigned to (see SlotMap).</summary>
+public enum WeaponSlot { PistolSound, CombatSound, MicroSmg, SniperRifle }
+
+/// <summary>The archive holding a slot's bank.</summary>
+public enum TargetRpf { Weapons }

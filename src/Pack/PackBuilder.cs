@@ -1,6 +1,5 @@
 using CodeWalker.GameFiles;
 using SpEngine.Audio;
-using SpEngine.Game;
 using SpEngine.Models;
 
 namespace SpEngine.Pack;
