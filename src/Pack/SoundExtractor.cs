@@ -230,8 +230,9 @@ public sealed class SoundExtractor
 			loudest: true
 		);
 
-		// If no named stream was extracted, take the loudest stream in the file instead.
-		if (extracted.All(x => x.Slot != "Kill Headshot Sound"))
+		// If no named stream was extracted, take the loudest stream in the file instead. Dump mode
+		// labels each file "Kill Headshot Sound · awc · hash", so the label is matched as a prefix.
+		if (extracted.All(x => !x.Slot.StartsWith("Kill Headshot Sound")))
 		{
 			// Runs only when the filtered pass produced nothing. Any skip entries from the first
 			// pass stay in the result.
