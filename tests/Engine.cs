@@ -64,3 +64,17 @@ static class Engine
         return dir;
     }
 }
+
+/// <summary>Each test gets a fresh stand-in game folder of its own.</summary>
+public abstract class StandInGameTest
+{
+    protected readonly string Dir = Engine.TempDir();
+    protected readonly string Gta, Sfx;
+
+    protected StandInGameTest()
+    {
+        Gta = Path.Combine(Dir, "gta");
+        StandInGame.Write(Gta);
+        Sfx = Path.Combine(Gta, "x64", "audio", "sfx");
+    }
+}
