@@ -7,8 +7,6 @@ namespace SpEngine.Tests;
 /// <summary>The ping, analyze and preview jobs, through the engine's stdin and stdout.</summary>
 public class AudioJobTests
 {
-    static readonly string Ogg = Path.Combine(AppContext.BaseDirectory, "data", "tone.ogg");
-
     [Fact]
     public void Ping_answers_pong()
     {

@@ -1,11 +1,15 @@
 using System.Diagnostics;
 using System.Text.Json;
+using CodeWalker.GameFiles;
+using SpEngine.Pack;
 
 namespace SpEngine.Tests;
 
 /// <summary>Starts the built engine as a child process, as the desktop host does, and speaks its line protocol.</summary>
 static class Engine
 {
+    public static readonly string Ogg = Path.Combine(AppContext.BaseDirectory, "data", "tone.ogg");
+
     /// <summary>Writes the lines to the engine's stdin, closes it and returns the replies by id.</summary>
     public static Dictionary<string, JsonElement> Run(params string[] lines)
     {
@@ -65,16 +69,42 @@ static class Engine
     }
 }
 
-/// <summary>Each test gets a fresh stand-in game folder of its own.</summary>
+/// <summary>Each test gets a fresh stand-in game folder of its own, and a clip to put in a pack.</summary>
 public abstract class StandInGameTest
 {
     protected readonly string Dir = Engine.TempDir();
-    protected readonly string Gta, Sfx;
+    protected readonly string Gta, Sfx, Clip;
 
     protected StandInGameTest()
     {
         Gta = Path.Combine(Dir, "gta");
         StandInGame.Write(Gta);
         Sfx = Path.Combine(Gta, "x64", "audio", "sfx");
+        Clip = Engine.WriteWav(Path.Combine(Dir, "clip.wav"), 22050, 1, Engine.Tone(22050, 1, 0.05, 0.5));   // 1102 samples
+    }
+
+    /// <summary>The streams of a bank in an archive, by the stand-in's stream name.</summary>
+    protected static Dictionary<string, AwcStream> Bank(string rpfPath, string awcName)
+    {
+        var rpf = new RpfFile(rpfPath, Path.GetFileName(rpfPath));
+        rpf.ScanStructure(null, null);
+        var entry = rpf.AllEntries.OfType<RpfFileEntry>().First(e => e.NameLower == awcName);
+        var awc = new AwcFile();
+        awc.Load(rpf.ExtractFile(entry), entry);
+        return awc.Streams.ToDictionary(s => Name(s.Hash.Hash));
+    }
+
+    static readonly string[] Names = ["ptl_pistol_tail", "ptl_pistol_shot", "ptl_pistol_unused", "ptl_combat_tail", "ptl_combat_shot",
+        "smg_micro_tail", "smg_micro_shot", "snp_rifle_tail", "snp_rifle_shot", "menu_select", "head_shot", "menu_back",
+        "bullet_whizz", "reload_pistol", "reload_smg_in", "reload_smg_out", "feet_concrete", "feet_grass", "feet_stairs"];
+    static string Name(uint hash) => Names.FirstOrDefault(n => Joaat.Hash(n) == hash) ?? hash.ToString("X8");
+
+    /// <summary>A pack folder whose two archives are plain text, enough for the installer.</summary>
+    protected string Pack()
+    {
+        var pack = Path.Combine(Dir, "newpack");
+        Directory.CreateDirectory(pack);
+        foreach (var f in new[] { "RESIDENT.rpf", "WEAPONS_PLAYER.rpf" }) File.WriteAllText(Path.Combine(pack, f), "new " + f);
+        return pack;
     }
 }

@@ -15,12 +15,11 @@ public class PackErrorTests : StandInGameTest
     [Fact]
     public void Generate_refuses_bad_specs_before_writing_anything()
     {
-        var clip = WriteWav(Path.Combine(Dir, "clip.wav"), 22050, 1, Tone(22050, 1, 0.05, 0.5));
         var silent = WriteWav(Path.Combine(Dir, "silent.wav"), 22050, 1, new short[2205]);
         var builder = new PackBuilder();
 
         var unmapped = Assert.Throws<InvalidOperationException>(() => builder.Generate(
-            new PackSpec(_out, Gta, [new SlotSpec(WeaponSlot.PistolSound, clip, new()), new SlotSpec((WeaponSlot)99, clip, new())])));
+            new PackSpec(_out, Gta, [new SlotSpec(WeaponSlot.PistolSound, Clip, new()), new SlotSpec((WeaponSlot)99, Clip, new())])));
         Assert.Contains("slot(s): 99", unmapped.Message);
 
         var empty = Assert.Throws<InvalidOperationException>(() => builder.Generate(_out, Gta,
@@ -28,17 +27,17 @@ public class PackErrorTests : StandInGameTest
         Assert.Contains("processed audio is empty", empty.Message);
 
         var missing = Assert.Throws<InvalidOperationException>(() => builder.Generate(_out, Gta,
-            [new AwcReplacement("ptl_pistol", clip, new()), new AwcReplacement("nope.awc", clip, new())]));
+            [new AwcReplacement("ptl_pistol", Clip, new()), new AwcReplacement("nope.awc", Clip, new())]));
         Assert.Equal("target AWC(s) not found in either RPF: nope.awc", missing.Message);
 
-        Assert.Throws<FileNotFoundException>(() => builder.Generate(_out, Dir, [new AwcReplacement("ptl_pistol", clip, new())]));
+        Assert.Throws<FileNotFoundException>(() => builder.Generate(_out, Dir, [new AwcReplacement("ptl_pistol", Clip, new())]));
         Assert.False(Directory.Exists(_out));
     }
 
     [Fact]
     public void Picker_takes_the_loudest_stream_and_never_a_silent_or_empty_one()
     {
-        var streams = PackJobTests.Bank(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf"), "ptl_pistol.awc");
+        var streams = Bank(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf"), "ptl_pistol.awc");
         Assert.Same(streams["ptl_pistol_shot"], AwcStreamPicker.PickLoudest(streams.Values));
 
         var silent = new AwcStream(new MetaHash(1));
@@ -50,10 +49,10 @@ public class PackErrorTests : StandInGameTest
     public void Install_is_refused_while_the_game_runs_or_holds_an_archive()
     {
         var original = File.ReadAllBytes(Path.Combine(Sfx, "RESIDENT.rpf"));
-        Assert.Throws<GameRunningException>(() => new Installer(() => ["bash", "GTA5"]).Install(PackJobTests.Pack(Dir), Gta));
+        Assert.Throws<GameRunningException>(() => new Installer(() => ["bash", "GTA5"]).Install(Pack(), Gta));
         using (File.Open(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf"), FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-            var held = Assert.Throws<GameRunningException>(() => new Installer(() => ["bash"]).Install(PackJobTests.Pack(Dir), Gta));
+            var held = Assert.Throws<GameRunningException>(() => new Installer(() => ["bash"]).Install(Pack(), Gta));
             Assert.Contains("WEAPONS_PLAYER.rpf", held.Message);
         }
         Assert.Equal(original, File.ReadAllBytes(Path.Combine(Sfx, "RESIDENT.rpf")));
@@ -71,7 +70,7 @@ public class PackErrorTests : StandInGameTest
         File.WriteAllText(Path.Combine(Sfx, ".sp-install-in-progress"), "");
 
         // The next install's pack lacks an archive, so it stops right after the repair.
-        var pack = PackJobTests.Pack(Dir);
+        var pack = Pack();
         File.Delete(Path.Combine(pack, "WEAPONS_PLAYER.rpf"));
         Assert.Throws<FileNotFoundException>(() => new Installer(() => []).Install(pack, Gta));
 

@@ -8,30 +8,6 @@ namespace SpEngine.Tests;
 /// <summary>The pack jobs through the engine's stdin and stdout, on a stand-in game folder.</summary>
 public class PackJobTests : StandInGameTest
 {
-    static readonly string Ogg = Path.Combine(AppContext.BaseDirectory, "data", "tone.ogg");
-    readonly string _clip;
-
-    public PackJobTests()
-    {
-        _clip = WriteWav(Path.Combine(Dir, "clip.wav"), 22050, 1, Tone(22050, 1, 0.05, 0.5));   // 1102 samples
-    }
-
-    /// <summary>The streams of a bank in an archive, by hash.</summary>
-    internal static Dictionary<string, AwcStream> Bank(string rpfPath, string awcName)
-    {
-        var rpf = new RpfFile(rpfPath, Path.GetFileName(rpfPath));
-        rpf.ScanStructure(null, null);
-        var entry = rpf.AllEntries.OfType<RpfFileEntry>().First(e => e.NameLower == awcName);
-        var awc = new AwcFile();
-        awc.Load(rpf.ExtractFile(entry), entry);
-        return awc.Streams.ToDictionary(s => Name(s.Hash.Hash));
-    }
-
-    static readonly string[] Names = ["ptl_pistol_tail", "ptl_pistol_shot", "ptl_pistol_unused", "ptl_combat_tail", "ptl_combat_shot",
-        "smg_micro_tail", "smg_micro_shot", "snp_rifle_tail", "snp_rifle_shot", "menu_select", "head_shot", "menu_back",
-        "bullet_whizz", "reload_pistol", "reload_smg_in", "reload_smg_out", "feet_concrete", "feet_grass", "feet_stairs"];
-    static string Name(uint hash) => Names.FirstOrDefault(n => Joaat.Hash(n) == hash) ?? hash.ToString("X8");
-
     /// <summary>Which streams of a bank differ between the game folder and the pack.</summary>
     string[] Changed(string pack, string rpf, string awc)
     {
@@ -48,13 +24,13 @@ public class PackJobTests : StandInGameTest
     }
 
     [Fact]
-    public void Generate_puts_each_slots_clip_into_the_loudest_stream_of_its_bank()
+    public void Generate_puts_each_slotsClip_into_the_loudest_stream_of_its_bank()
     {
         var pack = Path.Combine(Dir, "pack");
         var r = Run(Request("g", "generate", new
         {
             outputFolder = pack, gtaFolder = Gta,
-            slots = new object[] { new { slot = "PistolSound", sourcePath = Ogg, edit = new { } }, new { slot = "MicroSmg", sourcePath = _clip, edit = new { } } },
+            slots = new object[] { new { slot = "PistolSound", sourcePath = Ogg, edit = new { } }, new { slot = "MicroSmg", sourcePath = Clip, edit = new { } } },
         }));
 
         Assert.Equal(2, Data(r["g"]).GetProperty("slotsWritten").GetInt32());
@@ -89,7 +65,7 @@ public class PackJobTests : StandInGameTest
     {
         var pack = Path.Combine(Dir, "pack");
         object Rep(string awcName, uint[] streamHashes = null, bool wholeBank = false) =>
-            new { awcName, sourcePath = _clip, edit = new { }, streamHashes, wholeBank };
+            new { awcName, sourcePath = Clip, edit = new { }, streamHashes, wholeBank };
         var r = Run(Request("a", "generateByAwc", new
         {
             outputFolder = pack, gtaFolder = Gta,
@@ -116,7 +92,7 @@ public class PackJobTests : StandInGameTest
         var pack = Path.Combine(Dir, "pack");
         Data(Run(Request("g", "generate", new
         {
-            outputFolder = pack, gtaFolder = Gta, slots = new[] { new { slot = "PistolSound", sourcePath = _clip, edit = new { } } },
+            outputFolder = pack, gtaFolder = Gta, slots = new[] { new { slot = "PistolSound", sourcePath = Clip, edit = new { } } },
         }))["g"]);
         var half = Path.Combine(Dir, "half");
         Directory.CreateDirectory(half);
@@ -152,20 +128,11 @@ public class PackJobTests : StandInGameTest
     static string[] Skipped(JsonElement data) => data.GetProperty("skipped").EnumerateArray()
         .Select(s => $"{s.GetProperty("awc").GetString()}: {s.GetProperty("reason").GetString()}").ToArray();
 
-    /// <summary>A pack folder whose two archives are plain text, enough for the installer.</summary>
-    internal static string Pack(string dir)
-    {
-        var pack = Path.Combine(dir, "newpack");
-        Directory.CreateDirectory(pack);
-        foreach (var f in new[] { "RESIDENT.rpf", "WEAPONS_PLAYER.rpf" }) File.WriteAllText(Path.Combine(pack, f), "new " + f);
-        return pack;
-    }
-
     [Fact]
     public void Install_swaps_the_packs_archives_in_and_backs_up_the_originals()
     {
         var original = File.ReadAllBytes(Path.Combine(Sfx, "RESIDENT.rpf"));
-        Data(Run(Request("i", "install", new { packFolder = Pack(Dir), gtaPath = Gta }))["i"]);
+        Data(Run(Request("i", "install", new { packFolder = Pack(), gtaPath = Gta }))["i"]);
 
         Assert.Equal("new RESIDENT.rpf", File.ReadAllText(Path.Combine(Sfx, "RESIDENT.rpf")));
         Assert.Equal("new WEAPONS_PLAYER.rpf", File.ReadAllText(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf")));
@@ -178,7 +145,7 @@ public class PackJobTests : StandInGameTest
     public void Restore_puts_the_originals_back_and_removes_the_backups()
     {
         var original = File.ReadAllBytes(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf"));
-        new Installer(() => []).Install(Pack(Dir), Gta);
+        new Installer(() => []).Install(Pack(), Gta);
         Data(Run(Request("r", "restore", new { gtaPath = Gta }))["r"]);
 
         Assert.Equal(original, File.ReadAllBytes(Path.Combine(Sfx, "WEAPONS_PLAYER.rpf")));
