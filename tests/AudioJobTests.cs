@@ -41,8 +41,11 @@ public class AudioJobTests
         // 0.2 s of silence, 0.5 s of tone at half scale, 0.2 s of silence, stereo at 48 kHz.
         var wav = WriteWav(Path.Combine(TempDir(), "st.wav"), 48000, 2, Tone(48000, 2, 0.5, 0.5, silence: 0.2));
         var edit = new { trimSilence = true, normalize = "Peak", gainDb = -6.0, fadeEdges = true, targetSampleRate = 22050 };
+        // Stereo frames (0,0) (0,0.5) (0.5,0.5) (0,0): the first loud sample is a right channel's.
+        var lr = WriteWav(Path.Combine(TempDir(), "lr.wav"), 8000, 2, [0, 0, 0, 16384, 16384, 16384, 0, 0]);
         var r = Run(
             Request("edit", "preview", new { path = wav, edit }),
+            Request("lr", "preview", new { path = lr, edit = new { trimSilence = true, targetChannels = 2, targetSampleRate = 8000 } }),
             Request("orig", "preview", new { path = wav, original = true }),
             Request("ogg", "preview", new { path = Ogg, edit = new { normalize = "Rms" } }));
 
@@ -50,6 +53,11 @@ public class AudioJobTests
         Assert.Equal((22050, 1, 16), (edited.SampleRate, edited.Channels, edited.BitsPerSample));
         Assert.InRange(edited.Samples, 22050 * 0.48, 22050 * 0.5);           // silence trimmed, rate lowered
         Assert.InRange(Validate(r["edit"]).Quality!.PeakDbfs, -6.3, -5.7);    // peak-normalized then -6 dB
+
+        // Kept stereo through the edits, trimmed to whole frames, then written as a mono WAV.
+        var stereo = Convert.FromBase64String(r["lr"].GetProperty("data").GetProperty("wavBase64").GetString()!);
+        Assert.Equal(48, stereo.Length);
+        Assert.Equal(new short[] { 1, 8192, 16384 }, new[] { 22, 44, 46 }.Select(o => BitConverter.ToInt16(stereo, o)));
 
         var original = Decode(r["orig"]);
         Assert.Equal((48000, 1, (int)(48000 * 0.9)), (original.SampleRate, original.Channels, original.Samples));

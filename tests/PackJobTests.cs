@@ -27,10 +27,11 @@ public class PackJobTests : StandInGameTest
     public void Generate_puts_each_slotsClip_into_the_loudest_stream_of_its_bank()
     {
         var pack = Path.Combine(Dir, "pack");
+        var stereo = WriteWav(Path.Combine(Dir, "stereo.wav"), 22050, 2, Tone(22050, 2, 0.05, 0.5));   // 1102 frames, kept stereo
         var r = Run(Request("g", "generate", new
         {
             outputFolder = pack, gtaFolder = Gta,
-            slots = new object[] { new { slot = "PistolSound", sourcePath = Ogg, edit = new { } }, new { slot = "MicroSmg", sourcePath = Clip, edit = new { } } },
+            slots = new object[] { new { slot = "PistolSound", sourcePath = Ogg, edit = new { } }, new { slot = "MicroSmg", sourcePath = stereo, edit = new { targetChannels = 2 } } },
         }));
 
         Assert.Equal(2, Data(r["g"]).GetProperty("slotsWritten").GetInt32());

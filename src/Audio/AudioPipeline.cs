@@ -43,8 +43,8 @@ public sealed class AudioPipeline
     }
 
     /// <summary>
-    /// Trim works on raw interleaved samples, not frames, so on multichannel input the cut can fall
-    /// mid-frame and leave a length that is not a multiple of Channels.
+    /// Trim finds the first and last loud samples, then widens the cut to whole frames, so on
+    /// multichannel input the channels keep their order and no partial frame remains.
     /// </summary>
     static SampleBuffer Trim(SampleBuffer b)
     {
@@ -52,8 +52,9 @@ public sealed class AudioPipeline
         int first = 0, last = b.Samples.Length - 1;
         while (first < b.Samples.Length && Math.Abs(b.Samples[first]) < SilenceThreshold) first++;
         while (last > first && Math.Abs(b.Samples[last]) < SilenceThreshold) last--;
+        first -= first % b.Channels; last += b.Channels - 1 - last % b.Channels;
         // Degenerate (everything was silence): return an empty buffer of the same format.
-        return first >= last
+        return first > last
             ? new SampleBuffer(Array.Empty<float>(), b.SampleRate, b.Channels)
             : new SampleBuffer(b.Samples[first..(last + 1)], b.SampleRate, b.Channels);
     }
@@ -95,16 +96,18 @@ public sealed class AudioPipeline
     {
         if (b.FrameCount < 4) return b;   // too short to fade meaningfully
         var outSamples = (float[])b.Samples.Clone();
-        // ~3ms linear fade in/out over the first and last samples of the buffer.
+        // ~3ms linear fade in/out over the first and last frames of the buffer.
         int fadeFrames = Math.Min(Math.Max(1, (b.SampleRate / 1000) * 3), b.FrameCount / 2);
         for (int f = 0; f < fadeFrames; f++)
         {
-            // Gain runs from 0 up to (n-1)/n, so the first and last samples become exactly zero.
+            // Gain runs from 0 up to (n-1)/n, so the first and last frames become exactly zero.
             float g = (float)f / fadeFrames;
-            // The index is in samples, not frames, so on multichannel input the fade covers
-            // fadeFrames samples rather than fadeFrames frames.
-            outSamples[f] *= g;                                      // fade in
-            outSamples[outSamples.Length - (f + 1)] *= g;            // fade out
+            // Every channel of a frame gets the same gain.
+            for (int c = 0; c < b.Channels; c++)
+            {
+                outSamples[f * b.Channels + c] *= g;                                      // fade in
+                outSamples[outSamples.Length - (f + 1) * b.Channels + c] *= g;            // fade out
+            }
         }
         return new SampleBuffer(outSamples, b.SampleRate, b.Channels);
     }

@@ -2,10 +2,11 @@ namespace SpEngine.Audio;
 
 public static class PcmWavWriter
 {
-    /// <summary>Writes a mono PCM16 WAV to memory (44-byte canonical header). Input samples are already downmixed to mono.</summary>
+    /// <summary>Writes a mono PCM16 WAV to memory (44-byte canonical header). Multichannel input is downmixed to mono first.</summary>
     public static byte[] ToMonoPcmWav(SampleBuffer buf)
     {
-        // This is a sample count, and it equals the frame count only because the input is mono.
+        if (buf.Channels > 1) buf = AudioPipeline.DownmixToMono(buf);
+        // This is a sample count, and it equals the frame count because the buffer is now mono.
         int frames = buf.Samples.Length;
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);

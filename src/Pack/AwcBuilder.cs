@@ -44,12 +44,13 @@ public sealed class AwcBuilder
         // Headroom is kept as well, so the rebuilt stream carries the original value.
         var origHeadroom = stream.FormatChunk.Headroom;
 
-        // Samples are written out as mono PCM, so the rebuilt stream is always single-channel.
+        // Samples are written out as mono PCM (multichannel input is downmixed), so the rebuilt
+        // stream is always single-channel.
         var wavBytes = PcmWavWriter.ToMonoPcmWav(edited);
         stream.ParseWavFile(wavBytes);
 
-        // Counts samples after the WAV is parsed, so a 48000-sample buffer gives Samples = 48000.
-        var newSampleCount = (uint)edited.Samples.Length;
+        // Counts frames after the WAV is parsed, so a 48000-frame buffer gives Samples = 48000.
+        var newSampleCount = (uint)edited.FrameCount;
         stream.FormatChunk.Samples = newSampleCount;
         stream.FormatChunk.Headroom = origHeadroom;
         // Restores loop metadata AND clamps it into bounds of the new sample count.
