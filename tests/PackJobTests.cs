@@ -43,7 +43,8 @@ public class PackJobTests : StandInGameTest
 
         // The clip is shorter than the stream's loop: the loop and play points are clamped into it.
         var smg = Bank(Path.Combine(pack, "WEAPONS_PLAYER.rpf"), "smg_micro.awc")["smg_micro_shot"].FormatChunk!;
-        Assert.Equal((1102u, 1101, (ushort)1102, (ushort)1102, (short)-100), (smg.Samples, smg.LoopPoint, smg.LoopEnd, smg.PlayEnd, smg.Headroom));
+        Assert.Equal((1102u, 1101, (ushort)1101, (ushort)1102, (ushort)1102, (short)-100),
+            (smg.Samples, smg.LoopPoint, smg.LoopBegin, smg.LoopEnd, smg.PlayEnd, smg.Headroom));
         Assert.NotNull(smg.Peak);
     }
 

@@ -85,8 +85,9 @@ public sealed class AwcBuilder
         // Clamped to the last sample index; e.g. a loop point of 90000 with 48000 new samples
         // becomes 47999, and an empty stream gives 0.
         fmt.LoopPoint = (int)Math.Min((uint)loopPoint, newSampleCount == 0 ? 0u : newSampleCount - 1);
-        // LoopBegin, LoopEnd and PlayEnd are 16-bit fields.
-        fmt.LoopBegin = Math.Min(loopBegin, (ushort)ushort.MaxValue);
+        // LoopBegin, LoopEnd and PlayEnd are 16-bit fields. LoopBegin is clamped to the last sample
+        // index like LoopPoint, so it stays within the new length and before the clamped LoopEnd.
+        fmt.LoopBegin = (ushort)Math.Min(loopBegin, newSampleCount == 0 ? 0u : Math.Min(newSampleCount - 1, ushort.MaxValue));
         // Zero is kept as zero; otherwise capped at the new length, e.g. LoopEnd 60000 with 48000
         // samples becomes 48000.
         fmt.LoopEnd   = loopEnd == 0

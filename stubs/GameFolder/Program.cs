@@ -29,6 +29,7 @@ public static class StandInGame
         // loops past any short clip, lmg_heavy has no friendly name, wpn_broken nothing playable.
         var smgShot = Tone("smg_micro_shot", 0.8, 0.2);
         smgShot.FormatChunk!.LoopPoint = 4000;
+        smgShot.FormatChunk.LoopBegin = 4000;
         smgShot.FormatChunk.LoopEnd = 4410;
         smgShot.FormatChunk.PlayEnd = 4410;
         smgShot.FormatChunk.Headroom = -100;
